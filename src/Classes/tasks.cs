@@ -251,7 +251,7 @@ public class Tasks : InteractionModuleBase<SocketInteractionContext> {
 
 										using( MagickImage def = new MagickImage("caption:" + Defeat, settingsdefeat ) ){
 
-											using(MagickImage ally = new MagickImage($"https://cdn.galaxylifegame.net/content/img/alliance_flag/AllianceLogos/flag_{allyemblem.Shape}_{allyemblem.Pattern}_{allyemblem.Icon}.png")){
+											using(MagickImage ally = new MagickImage($"{config["settings:cdn"]}/content/img/alliance_flag/AllianceLogos/flag_{allyemblem.Shape}_{allyemblem.Pattern}_{allyemblem.Icon}.png")){
 
 												using( MagickImage allyname = new MagickImage("caption:" + alliance.Name, settingsnames ) ){
 
@@ -297,7 +297,7 @@ public class Tasks : InteractionModuleBase<SocketInteractionContext> {
 
 																																	using( MagickImage allywp4 = new MagickImage("caption:" + alliancemembers.ElementAt(3).TotalWarPoints.ToString("N", separator), settingsplayernames ) ){
 
-																																		using(MagickImage ene = new MagickImage($"https://cdn.galaxylifegame.net/content/img/alliance_flag/AllianceLogos/flag_{eneemblem.Shape}_{eneemblem.Pattern}_{eneemblem.Icon}.png")){
+																																		using(MagickImage ene = new MagickImage($"{config["settings:cdn"]}/content/img/alliance_flag/AllianceLogos/flag_{eneemblem.Shape}_{eneemblem.Pattern}_{eneemblem.Icon}.png")){
 
 																																			using( MagickImage enename = new MagickImage("caption:" + enemies.Name, settingsnames ) ){
 
@@ -359,7 +359,7 @@ public class Tasks : InteractionModuleBase<SocketInteractionContext> {
 																																																									lvl.Resize(24, 24);
 																																																									int pixels = 0;
 																																																									pixels = Convert.ToInt32((knockoutbar / 100d) * 225d);
-																																																									MagickGeometry size = new MagickGeometry(226 + pixels, 19);
+																																																									MagickGeometry size = new MagickGeometry((uint)(226 + pixels), 19);
 																																																									size.IgnoreAspectRatio = true;
 																																																									allybar.Resize(size);
 																																																									template.Composite(allybar, 131, 87, CompositeOperator.Over);
@@ -533,9 +533,9 @@ public class Tasks : InteractionModuleBase<SocketInteractionContext> {
 
 		using(MagickImage template = new MagickImage("doggydog.png")){
 
-			using(MagickImage ally = new MagickImage($"https://cdn.galaxylifegame.net/content/img/alliance_flag/AllianceLogos/flag_{allyemblem.Shape}_{allyemblem.Pattern}_{allyemblem.Icon}.png")){
+			using(MagickImage ally = new MagickImage($"{config["settings:cdn"]}/content/img/alliance_flag/AllianceLogos/flag_{allyemblem.Shape}_{allyemblem.Pattern}_{allyemblem.Icon}.png")){
 
-				using(MagickImage ene = new MagickImage($"https://cdn.galaxylifegame.net/content/img/alliance_flag/AllianceLogos/flag_{eneemblem.Shape}_{eneemblem.Pattern}_{eneemblem.Icon}.png")){
+				using(MagickImage ene = new MagickImage($"{config["settings:cdn"]}/content/img/alliance_flag/AllianceLogos/flag_{eneemblem.Shape}_{eneemblem.Pattern}_{eneemblem.Icon}.png")){
 				
 					using( MagickImage allypoints = new MagickImage("caption:"+ (alliance.WarPoints - war.AlliesStartPoints).ToString("N", separator), settingspointsally ) ){
 						using( MagickImage enepoints = new MagickImage("caption:"+ (enemies.WarPoints - war.EnemiesStartPoints).ToString("N", separator), settingspointsene ) ){

@@ -17,5 +17,22 @@ namespace SQLite
         .SetBasePath(AppContext.BaseDirectory)
         .AddYamlFile("config.yml")
         .Build();
+
+        //Create the missing databases from their schema
+        public void CreateDatabases()
+        {
+            foreach (string name in new[] { "journal", "cartographie", "targetlist" })
+            {
+                if (!System.IO.File.Exists($"{name}.db"))
+                {
+                    using SQLiteConnection connection = new SQLiteConnection($"Data Source={name}.db;");
+                    connection.Open();
+
+                    SQLiteCommand command = connection.CreateCommand();
+                    command.CommandText = System.IO.File.ReadAllText($"{name}.sql");
+                    command.ExecuteNonQuery();
+                }
+            }
+        }
     }
 }

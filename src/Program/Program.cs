@@ -16,6 +16,8 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Interaction_Handler;
+using User = Objects.User;
+using Emoji = Discord.Emoji;
 
 namespace Program
 {
@@ -49,13 +51,15 @@ namespace Program
 
         public async Task MainAsync()
         {
+            SQL.CreateDatabases();
             using IHost host = Host.CreateDefaultBuilder()
                 .ConfigureServices((_, services) => services
                     .AddSingleton(config)
                     .AddSingleton(provider => new DiscordSocketClient(new DiscordSocketConfig
                     {
                         GatewayIntents = GatewayIntents.AllUnprivileged,
-                        AlwaysDownloadUsers = true
+                        AlwaysDownloadUsers = true,
+                        RestClientProvider = url => Discord.Net.Rest.DefaultRestClientProvider.Create()(config["settings:discordapi"])
                     }))
                 .AddSingleton(connfig => new InteractionService(connfig.GetRequiredService<DiscordSocketClient>()))
             .AddSingleton<InteractionHandler>()
@@ -275,7 +279,7 @@ namespace Program
             IUserMessage message = null;
             IUserMessage dashboard = null;
 
-            var client = new GitHubClient(new ProductHeaderValue("YOUR_PRODUCT_NAME"));
+            var client = new GitHubClient(new ProductHeaderValue("YOUR_PRODUCT_NAME"), new Uri(config["settings:githubapi"]));
 
             Task.Run(async () =>
             {
@@ -407,28 +411,28 @@ namespace Program
 
             Task.Run(async () =>
             {
-                ulong messageId = await SQL.GetTargetMessageId();
+                ulong messageId = 0;
                 IUserMessage target = null;
-                if (messageId != 0)
-                {
-                    target = (IUserMessage)await tchannel.GetMessageAsync(messageId);
-                }
                 while(true)
                 {
                     if (DateTime.Now >= NextAll)
                     {
-                        messageId = await SQL.GetTargetMessageId();
+                        foreach (Objects.TargetList list in await SQL.GetTargetLists())
+                        {
+                        target = null;
+                        messageId = await SQL.GetTargetListMessageId(list.Id);
                         if(messageId != 0)
                         {
                             target = (IUserMessage)await tchannel.GetMessageAsync(messageId);
                         }
                         if (target == null)
                         {
-                            await Tasks.SendSurveillanceList(tchannel);
+                            await Tasks.SendTargetListMessage(tchannel, list.Name);
                         }
                         else
                         {
-                            await Tasks.EditSurveillanceList(target);
+                            await Tasks.EditTargetListMessage(target, list.Name);
+                        }
                         }
                         NextAll = DateTime.Now + CheckAll;
                     }
