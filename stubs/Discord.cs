@@ -87,6 +87,10 @@ namespace Stubs
             api.MapPost("/channels/{channel}/messages", async (HttpRequest request, ulong channel) =>
             {
                 (JsonNode payload, IFormFileCollection files) = await Read(request);
+                if (string.IsNullOrEmpty((string)payload["content"]) && (payload["embeds"]?.AsArray().Count ?? 0) == 0 && (files?.Count ?? 0) == 0)
+                {
+                    return Error(400, 50006, "Cannot send an empty message");
+                }
                 ulong id = NewId();
                 JsonObject message = new JsonObject
                 {
