@@ -87,6 +87,14 @@ namespace Stubs
             api.MapPost("/channels/{channel}/messages", async (HttpRequest request, ulong channel) =>
             {
                 (JsonNode payload, IFormFileCollection files) = await Read(request);
+                bool guildChannel = GuildChannel(channel);
+                lock (gate)
+                {
+                    if (!guildChannel && !channels.ContainsKey(channel))
+                    {
+                        return Error(404, 10003, "Unknown Channel");
+                    }
+                }
                 if (string.IsNullOrEmpty((string)payload["content"]) && (payload["embeds"]?.AsArray().Count ?? 0) == 0 && (files?.Count ?? 0) == 0)
                 {
                     return Error(400, 50006, "Cannot send an empty message");
@@ -109,16 +117,12 @@ namespace Stubs
                     ["pinned"] = false,
                     ["type"] = 0
                 };
-                if (GuildChannel(channel))
+                if (guildChannel)
                 {
                     message["guild_id"] = (string)Discord["Guild"]["Id"];
                 }
                 lock (gate)
                 {
-                    if (!channels.ContainsKey(channel) && !GuildChannel(channel))
-                    {
-                        return Error(404, 10003, "Unknown Channel");
-                    }
                     if (!channels.ContainsKey(channel))
                     {
                         channels[channel] = new List<JsonObject>();
