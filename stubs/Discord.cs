@@ -53,7 +53,7 @@ namespace Stubs
             }));
             api.MapPut("/applications/{app}/guilds/{guild}/commands", async (HttpRequest request, string app, string guild) =>
             {
-                JsonArray commands = JsonNode.Parse(await new StreamReader(request.Body).ReadToEndAsync()).AsArray();
+                JsonArray commands = (await Read(request)).Item1.AsArray();
                 foreach (JsonNode command in commands)
                 {
                     command["id"] = NewId().ToString();
@@ -65,7 +65,7 @@ namespace Stubs
             });
             api.MapPost("/users/@me/channels", async (HttpRequest request) =>
             {
-                string recipient = (string)JsonNode.Parse(await new StreamReader(request.Body).ReadToEndAsync())["recipient_id"];
+                string recipient = (string)(await Read(request)).Item1["recipient_id"];
                 JsonNode member = Discord["Members"].AsArray().FirstOrDefault(m => (string)m["Id"] == recipient);
                 if (member == null)
                 {

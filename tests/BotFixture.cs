@@ -80,6 +80,13 @@ namespace Tests
         public async Task<JsonArray> Messages(ulong channel) =>
             JsonNode.Parse(await Http.GetStringAsync($"control/channels/{channel}/messages")).AsArray();
 
+        //A message by its id, null once deleted
+        public async Task<JsonNode> Message(ulong channel, object id) =>
+            (await Messages(channel)).SingleOrDefault(m => (string)m["id"] == id.ToString());
+
+        public async Task<string> Status() =>
+            (string)JsonNode.Parse(await Http.GetStringAsync("control/presence"))["activities"]?[0]?["state"];
+
         public async Task<JsonNode> WaitForMessage(ulong channel, Func<JsonNode, bool> match, string what) 
         {
             JsonNode found = null;

@@ -123,7 +123,7 @@ namespace Tests
         public async Task StartLogsInAndSetsTheStatus()
         {
             await fixture.StartBot();
-            await WaitFor(async () => (string)JsonNode.Parse(await fixture.Http.GetStringAsync("control/presence"))["activities"]?[0]?["state"] == "WOLVES > ALL", "the status");
+            await WaitFor(async () => await fixture.Status() == "WOLVES > ALL", "the status");
         }
 
         [Fact, Step(11)]
@@ -131,11 +131,11 @@ namespace Tests
         {
             await WaitFor(async () => await SQL.GetDashboardId() != 0, "the war recorded");
             ulong messageId = await SQL.GetMessageId();
-            JsonNode war = (await fixture.Messages(WarChannel)).Single(m => (string)m["id"] == messageId.ToString());
+            JsonNode war = await fixture.Message(WarChannel, messageId);
             Assert.Equal("output.png", (string)war["attachments"][0]["filename"]);
 
             ulong dashboardId = await SQL.GetDashboardId();
-            JsonNode dashboard = (await fixture.Messages(DashboardChannel)).Single(m => (string)m["id"] == dashboardId.ToString());
+            JsonNode dashboard = await fixture.Message(DashboardChannel, dashboardId);
             Assert.Equal("Raiders - Dashboard [1/1]", Title(dashboard));
             Assert.StartsWith("Farmable : 11,500", (string)dashboard["embeds"][0]["description"]);
             Assert.Equal(new[] { "Krull", "Zorg", "Vex", "Morg", "Grub" }, dashboard["embeds"][0]["fields"].AsArray().Select(f => (string)f["name"]));
@@ -154,7 +154,7 @@ namespace Tests
         [Fact, Step(12)]
         public async Task StatusShowsTheOpponentDuringTheWar()
         {
-            await WaitFor(async () => (string)JsonNode.Parse(await fixture.Http.GetStringAsync("control/presence"))["activities"]?[0]?["state"] == "WOLVES ⚡\uFE0F RAIDERS", "the war status");
+            await WaitFor(async () => await fixture.Status() == "WOLVES ⚡\uFE0F RAIDERS", "the war status");
         }
 
         [Fact, Step(13)]
@@ -174,7 +174,7 @@ namespace Tests
         public async Task WarProgressEditsTheImageAndAlertsOnTheOpponentsGain()
         {
             ulong messageId = await SQL.GetMessageId();
-            Func<Task<string>> image = async () => (string)(await fixture.Messages(WarChannel)).Single(m => (string)m["id"] == messageId.ToString())["attachments"][0]["id"];
+            Func<Task<string>> image = async () => (string)(await fixture.Message(WarChannel, messageId))["attachments"][0]["id"];
             string before = await image();
             fixture.EditData(data =>
             {
@@ -203,7 +203,7 @@ namespace Tests
             Assert.True(await SQL.DownPlanet(21, 0));
 
             JsonNode respawn = await fixture.WaitForMessage(RespawnChannel, m => (string)m["content"] == "🟢 **Krull**'s Main Planet (56:78 | SB9) is no longer destroyed!", "the respawn message");
-            await WaitFor(async () => Reactions((await fixture.Messages(RespawnChannel)).Single(m => (string)m["id"] == (string)respawn["id"])).Contains(("🔒", BotUser)), "the 🔒 reaction");
+            await WaitFor(async () => Reactions(await fixture.Message(RespawnChannel, respawn["id"])).Contains(("🔒", BotUser)), "the 🔒 reaction");
             Assert.False(await SQL.IsDown(21, 0));
         }
 
@@ -212,7 +212,7 @@ namespace Tests
         {
             JsonNode message = (await fixture.Messages(RespawnChannel)).First(m => ((string)m["content"]).StartsWith("🟢 **Krull**"));
             string id = (string)message["id"];
-            Func<Task<JsonNode>> current = async () => (await fixture.Messages(RespawnChannel)).SingleOrDefault(m => (string)m["id"] == id);
+            Func<Task<JsonNode>> current = async () => await fixture.Message(RespawnChannel, id);
             string reserved = $"🟠 **Krull**'s Main Planet (SB9 | 56:78) is reserved by <@{Alice}>";
 
             await fixture.React(RespawnChannel, message, "🔒", Alice);
@@ -314,7 +314,7 @@ namespace Tests
             Assert.Equal(0UL, await SQL.GetMessageId());
             Assert.Equal(0L, Query("cartographie.db", "SELECT Count(*) FROM Reservation"));
 
-            (int red, int cyan) = await TitleColours((await fixture.Messages(WarChannel)).Single(m => (string)m["id"] == messageId.ToString()));
+            (int red, int cyan) = await TitleColours(await fixture.Message(WarChannel, messageId));
             Assert.True(red > 0 && cyan == 0);
         }
 
@@ -330,7 +330,7 @@ namespace Tests
 
             Assert.Equal(0UL, await SQL.GetMessageId());
             JsonArray messages = await fixture.Messages(WarChannel);
-            (int red, int cyan) = await TitleColours(messages.Single(m => (string)m["id"] == old.Id.ToString()));
+            (int red, int cyan) = await TitleColours(await fixture.Message(WarChannel, old.Id));
             Assert.True(cyan > 0 && red == 0);
             Assert.Equal("doggyoutput.png", (string)messages.Last()["attachments"][0]["filename"]);
         }
