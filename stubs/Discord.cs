@@ -226,6 +226,12 @@ namespace Stubs
             app.MapPost("/control/channels/{channel}/messages/{id}/reactions/{emoji}/{user}", (ulong channel, ulong id, string emoji, string user) =>
                 Discord["Members"].AsArray().Any(m => (string)m["Id"] == user) ? React(channel, id, emoji, user) : Error(404, 10013, "Unknown User"));
             app.MapGet("/control/presence", () => Json(presence?.DeepClone() ?? new JsonObject()));
+            //Discord asks the bot to reconnect (op 7)
+            app.MapPost("/control/gateway/reconnect", async () =>
+            {
+                await Send(socket, new JsonObject { ["op"] = 7 });
+                return Results.Ok();
+            });
         }
 
         JsonNode Discord => data()["Discord"];
@@ -409,7 +415,7 @@ namespace Stubs
             };
         }
 
-        //Gateway: Hello, Identify -> Ready and Guild Create, heartbeats, presence updates, member requests
+        //Gateway: Hello, Identify -> Ready and Guild Create, Resume -> Invalid Session, heartbeats, presence updates, member requests
         async Task Gateway(HttpContext context)
         {
             if (!context.WebSockets.IsWebSocketRequest)
@@ -466,6 +472,10 @@ namespace Stubs
                         break;
                     case 3:
                         presence = payload["d"]?.DeepClone();
+                        break;
+                    case 6:
+                        //No session is kept to resume: invalid session, the bot identifies again
+                        await Send(ws, new JsonObject { ["op"] = 9, ["d"] = false });
                         break;
                     case 8:
                         await Dispatch("GUILD_MEMBERS_CHUNK", new JsonObject

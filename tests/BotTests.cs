@@ -168,11 +168,23 @@ namespace Tests
                 ["published_at"] = "2026-11-01T00:00:00Z"
             }));
             await WaitFor(() => Task.FromResult(fixture.Output().Contains("A new version is available\nThe current version is 1.0.0 while the latest version is 1.2.0")), "the update notice");
+
+            //A failing release check stops no war check
+            string saved = fixture.Data;
+            fixture.EditData(data => data["Releases"].AsObject().Remove("Pelrozo-VS-CSharp/Galaxy-Life-Alliance-Bot"));
+            int checks = fixture.Output().Split("We are still at war").Length;
+            await WaitFor(() => Task.FromResult(fixture.Output().Split("We are still at war").Length >= checks + 2), "two more checks");
+            fixture.Data = saved;
         }
 
         [Fact, Step(14)]
         public async Task WarProgressEditsTheImageAndAlertsOnTheOpponentsGain()
         {
+            //A reconnection that raises Ready again starts no second set of loops (one alert below)
+            int readies = fixture.Output().Split("\nReady\n").Length;
+            await fixture.Http.PostAsync("control/gateway/reconnect", null);
+            await WaitFor(() => Task.FromResult(fixture.Output().Split("\nReady\n").Length > readies), "Ready again");
+
             ulong messageId = await SQL.GetMessageId();
             Func<Task<string>> image = async () => (string)(await fixture.Message(WarChannel, messageId))["attachments"][0]["id"];
             string before = await image();
@@ -198,6 +210,12 @@ namespace Tests
         {
             await SQL.SetRegenTime(0);
             Assert.Equal(0, await SQL.GetRegenTime());
+            //A player that the API doesn't answer for a moment stops no respawn check
+            Assert.True(await SQL.DownPlanet(22, 1));
+            string saved = fixture.Data;
+            fixture.EditData(data => data["Users"].AsArray().Remove(data["Users"].AsArray().First(u => (int)u["Id"] == 22)));
+            await Task.Delay(2500);
+            fixture.Data = saved;
             //Pike's alliance is not in the war
             Assert.False(await SQL.DownPlanet(31, 0));
             Assert.True(await SQL.DownPlanet(21, 0));
@@ -281,6 +299,12 @@ namespace Tests
             Assert.Equal("🔴 ⚡️ Wolves", Field(message, "Raiders"));
             Assert.Equal(ulong.Parse((string)message["id"]), await SQL.GetTargetListMessageId(list));
 
+            //An alliance that the API doesn't answer for a moment stops no target check
+            string saved = fixture.Data;
+            fixture.EditData(data => data["Alliances"].AsArray().Remove(Alliance(data, "Nomads")));
+            await Task.Delay(6000);
+            fixture.Data = saved;
+
             fixture.EditData(data =>
             {
                 Alliance(data, "Nomads")["InWar"] = true;
@@ -302,6 +326,9 @@ namespace Tests
         public async Task WarEndPostsTheDefeat()
         {
             ulong messageId = await SQL.GetMessageId();
+            //Krull took part in an earlier war; this one began 20 hours ago and Raiders knock Wolves out
+            Query("journal.db", "INSERT INTO Joueurs(War, Id, Name, WarPointsStart, WarPointsEnd) VALUES (0, 21, 'Krull', 40000, 45000);");
+            Query("journal.db", $"UPDATE Guerre SET WarStartAt = '{DateTime.Now.AddHours(-20)}' WHERE InProgress = 'true';");
             fixture.EditData(data =>
             {
                 foreach (string id in new[] { "Wolves", "Raiders" })
@@ -313,6 +340,7 @@ namespace Tests
             await fixture.WaitForMessage(WarChannel, m => m["attachments"].AsArray().Any(a => (string)a["filename"] == "doggyoutput.png"), "the end of war image");
             Assert.Equal(0UL, await SQL.GetMessageId());
             Assert.Equal(0L, Query("cartographie.db", "SELECT Count(*) FROM Reservation"));
+            Assert.Equal(45000L, Query("journal.db", "SELECT WarPointsEnd FROM Joueurs WHERE War = 0 AND Id = 21"));
 
             (int red, int cyan) = await TitleColours(await fixture.Message(WarChannel, messageId));
             Assert.True(red > 0 && cyan == 0);

@@ -359,7 +359,7 @@ public class Tasks : InteractionModuleBase<SocketInteractionContext> {
 																																																									lvl.Resize(24, 24);
 																																																									int pixels = 0;
 																																																									pixels = Convert.ToInt32((knockoutbar / 100d) * 225d);
-																																																									MagickGeometry size = new MagickGeometry((uint)(226 + pixels), 19);
+																																																									MagickGeometry size = new MagickGeometry((uint)Math.Max(1, 226 + pixels), 19);
 																																																									size.IgnoreAspectRatio = true;
 																																																									allybar.Resize(size);
 																																																									template.Composite(allybar, 131, 87, CompositeOperator.Over);

@@ -391,7 +391,7 @@ namespace SQLite
                     Objects.AllianceUser user = Membre.ToObject<Objects.AllianceUser>();
 
                     command = connection.CreateCommand();
-                    request = $"UPDATE Joueurs SET WarPointsEnd = {user.TotalWarPoints} WHERE Id = {user.Id};";
+                    request = $"UPDATE Joueurs SET WarPointsEnd = {user.TotalWarPoints} WHERE War = {WarId} AND Id = {user.Id};";
                     command.CommandText = request;
                     command.ExecuteNonQuery();
 
@@ -403,7 +403,7 @@ namespace SQLite
                     Objects.AllianceUser user = Membre.ToObject<Objects.AllianceUser>();
 
                     command = connection.CreateCommand();
-                    request = $"UPDATE Joueurs SET WarPointsEnd = {user.TotalWarPoints} WHERE Id = {user.Id};";
+                    request = $"UPDATE Joueurs SET WarPointsEnd = {user.TotalWarPoints} WHERE War = {WarId} AND Id = {user.Id};";
                     command.CommandText = request;
                     command.ExecuteNonQuery();
                 }

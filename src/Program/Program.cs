@@ -37,6 +37,7 @@ namespace Program
         public static Boolean InWar = false;
         public static String Opponent = "";
         public static Int32 WarPoints = 0;
+        public static Boolean Started = false;
 
         public static TimeSpan CheckTimer = TimeSpan.FromSeconds(60);
         public static TimeSpan CheckDown = TimeSpan.FromSeconds(10);
@@ -234,6 +235,12 @@ namespace Program
 
         public async Task OnReadyAsync()
         {
+            //Ready is raised again after each new gateway session: the loops start once
+            if (Started)
+            {
+                return;
+            }
+            Started = true;
             StartTasks();
             Task.Run(async () => {
                 TimeSpan loopTime = TimeSpan.FromSeconds(10);
@@ -287,111 +294,126 @@ namespace Program
                 {
                     if (DateTime.Now >= NextCheck)
                     {
-                        var releases = await client.Repository.Release.GetAll("Pelrozo-VS-CSharp", "Galaxy-Life-Alliance-Bot");
-                        var latest = releases[0];
-
-                        var lastVersion = new Version(latest.TagName);
-                        var currentVersion = new Version(File.ReadAllText("version.txt"));
-
-                        int result = currentVersion.CompareTo(lastVersion);
-                        if (result < 0)
+                        try
                         {
-                            Console.WriteLine(String.Format("A new version is available\nThe current version is {0} while the latest version is {1}", currentVersion, lastVersion));
-                        }
-                        Console.WriteLine(String.Format("[{0}] Checking war status...", DateTime.Now));
-                        Alliance alliance = await Api.GetAlliance(config["settings:allianceid"]);
-                        if (InWar)
-                        {
-                            InWar = alliance.InWar;
-                            if (InWar == false)
+                            var releases = await client.Repository.Release.GetAll("Pelrozo-VS-CSharp", "Galaxy-Life-Alliance-Bot");
+                            var latest = releases[0];
+
+                            var lastVersion = new Version(latest.TagName);
+                            var currentVersion = new Version(File.ReadAllText("version.txt"));
+
+                            int result = currentVersion.CompareTo(lastVersion);
+                            if (result < 0)
                             {
-                                NextCheck = DateTime.Now + CheckTimer;
-                                Console.WriteLine(String.Format("[{0}] We are no longer at war with {1}!", DateTime.Now, Opponent));
-                                Console.WriteLine(String.Format("[{0}] Closure of the ongoing war...", DateTime.Now));
-                                Alliance oppoalliance = await Api.GetAlliance(Opponent);
-                                ulong messageId = await SQL.GetMessageId();
-                                ulong dashboardId = await SQL.GetDashboardId();
-                                message = (IUserMessage)await wchannel.GetMessageAsync(messageId);
-                                dashboard = (IUserMessage)await dchannel.GetMessageAsync(dashboardId);
-                                await SQL.EndWar(Opponent, alliance.WarPoints, oppoalliance.WarPoints);
-                                await Tasks.EndWarMessage(message);
-                                await Tasks.EditDashboard(dashboard);
-                                Console.WriteLine(String.Format("[{0}] The war is over!", DateTime.Now));
-                                Opponent = alliance.OpponentAllianceId;
-                            }
-                            else
-                            {
-                                NextCheck = DateTime.Now + CheckTimer;
-
-                                Alliance oppoalliance = await Api.GetAlliance(Opponent);
-
-                                int pointgain = oppoalliance.WarPoints;
-                                int pointdiff = pointgain - WarPoints;
-
-                                if (pointdiff >= Convert.ToInt32(config["settings:alertpoints"]))
-                                {
-                                    await achannel.SendMessageAsync($"🚨 [{role.Mention}] - {Opponent} made {pointdiff}⭐\uFE0F ({CheckTimer.TotalSeconds}⌛\uFE0F)");
-                                }
-
-                                WarPoints = oppoalliance.WarPoints;
-
-                                Console.WriteLine(String.Format("[{0}] We are still at war with {1}, next check in {2} minute(s)!", DateTime.Now, Opponent, CheckTimer.Minutes));
-                                await Tasks.EditWarMessage(message);
-                                await Tasks.EditDashboard(dashboard);
+                                Console.WriteLine(String.Format("A new version is available\nThe current version is {0} while the latest version is {1}", currentVersion, lastVersion));
                             }
                         }
-                        else
+                        catch (Exception e)
                         {
-                            InWar = alliance.InWar;
-                            Opponent = alliance.OpponentAllianceId;
+                            Console.WriteLine(String.Format("[{0}] The update check failed: {1}", DateTime.Now, e.Message));
+                        }
+                        try
+                        {
+                            Console.WriteLine(String.Format("[{0}] Checking war status...", DateTime.Now));
+                            Alliance alliance = await Api.GetAlliance(config["settings:allianceid"]);
                             if (InWar)
                             {
-                                NextCheck = DateTime.Now + CheckTimer;
-                                Alliance oppoalliance = await Api.GetAlliance(Opponent);
-                                Console.WriteLine(String.Format("[{0}] We are at war with {1}!", DateTime.Now, Opponent));
-                                WarPoints = oppoalliance.WarPoints;
-                                Boolean exist = await SQL.CheckWar(Opponent, wchannel);
-                                if (exist == true)
+                                InWar = alliance.InWar;
+                                if (InWar == false)
                                 {
+                                    NextCheck = DateTime.Now + CheckTimer;
+                                    Console.WriteLine(String.Format("[{0}] We are no longer at war with {1}!", DateTime.Now, Opponent));
+                                    Console.WriteLine(String.Format("[{0}] Closure of the ongoing war...", DateTime.Now));
+                                    Alliance oppoalliance = await Api.GetAlliance(Opponent);
                                     ulong messageId = await SQL.GetMessageId();
                                     ulong dashboardId = await SQL.GetDashboardId();
-                                    if (messageId == 0)
-                                    {
-                                        message = await Tasks.SendWarMessage(wchannel);
-                                        await SQL.SetMessageId(message.Id);
-                                    }
-                                    else
-                                    {
-                                        message = (IUserMessage)await wchannel.GetMessageAsync(messageId);
-                                        await Tasks.EditWarMessage(message);
-                                    }
-
-                                    if (dashboardId == 0)
-                                    {
-                                        dashboard = await Tasks.SendDashboard(dchannel);
-                                        await SQL.SetDashboardId(dashboard.Id);
-                                    }
-                                    else
-                                    {
-                                        dashboard = (IUserMessage)await dchannel.GetMessageAsync(dashboardId);
-                                        await Tasks.EditDashboard(dashboard);
-                                    }
-                                    Console.WriteLine(String.Format("[{0}] The war is recorded!", DateTime.Now));
+                                    message = (IUserMessage)await wchannel.GetMessageAsync(messageId);
+                                    dashboard = (IUserMessage)await dchannel.GetMessageAsync(dashboardId);
+                                    await SQL.EndWar(Opponent, alliance.WarPoints, oppoalliance.WarPoints);
+                                    await Tasks.EndWarMessage(message);
+                                    await Tasks.EditDashboard(dashboard);
+                                    Console.WriteLine(String.Format("[{0}] The war is over!", DateTime.Now));
+                                    Opponent = alliance.OpponentAllianceId;
                                 }
                                 else
                                 {
-                                    Console.WriteLine(String.Format("[{0}] Recording the war...", DateTime.Now));
-                                    message = await Tasks.SendWarMessage(wchannel);
-                                    dashboard = await Tasks.SendDashboard(dchannel);
-                                    await SQL.DeclareWar(Opponent, alliance.WarPoints, oppoalliance.WarPoints, message, dashboard);
-                                    Console.WriteLine(String.Format("[{0}] The war is recorded!", DateTime.Now));
+                                    NextCheck = DateTime.Now + CheckTimer;
+
+                                    Alliance oppoalliance = await Api.GetAlliance(Opponent);
+
+                                    int pointgain = oppoalliance.WarPoints;
+                                    int pointdiff = pointgain - WarPoints;
+
+                                    if (pointdiff >= Convert.ToInt32(config["settings:alertpoints"]))
+                                    {
+                                        await achannel.SendMessageAsync($"🚨 [{role.Mention}] - {Opponent} made {pointdiff}⭐\uFE0F ({CheckTimer.TotalSeconds}⌛\uFE0F)");
+                                    }
+
+                                    WarPoints = oppoalliance.WarPoints;
+
+                                    Console.WriteLine(String.Format("[{0}] We are still at war with {1}, next check in {2} minute(s)!", DateTime.Now, Opponent, CheckTimer.Minutes));
+                                    await Tasks.EditWarMessage(message);
+                                    await Tasks.EditDashboard(dashboard);
                                 }
                             }
                             else
                             {
-                                NextCheck = DateTime.Now + CheckTimer;
-                                Console.WriteLine(String.Format("[{0}] We are not at war, next check at {1}!", DateTime.Now, NextCheck));
+                                InWar = alliance.InWar;
+                                Opponent = alliance.OpponentAllianceId;
+                                if (InWar)
+                                {
+                                    NextCheck = DateTime.Now + CheckTimer;
+                                    Alliance oppoalliance = await Api.GetAlliance(Opponent);
+                                    Console.WriteLine(String.Format("[{0}] We are at war with {1}!", DateTime.Now, Opponent));
+                                    WarPoints = oppoalliance.WarPoints;
+                                    Boolean exist = await SQL.CheckWar(Opponent, wchannel);
+                                    if (exist == true)
+                                    {
+                                        ulong messageId = await SQL.GetMessageId();
+                                        ulong dashboardId = await SQL.GetDashboardId();
+                                        if (messageId == 0)
+                                        {
+                                            message = await Tasks.SendWarMessage(wchannel);
+                                            await SQL.SetMessageId(message.Id);
+                                        }
+                                        else
+                                        {
+                                            message = (IUserMessage)await wchannel.GetMessageAsync(messageId);
+                                            await Tasks.EditWarMessage(message);
+                                        }
+
+                                        if (dashboardId == 0)
+                                        {
+                                            dashboard = await Tasks.SendDashboard(dchannel);
+                                            await SQL.SetDashboardId(dashboard.Id);
+                                        }
+                                        else
+                                        {
+                                            dashboard = (IUserMessage)await dchannel.GetMessageAsync(dashboardId);
+                                            await Tasks.EditDashboard(dashboard);
+                                        }
+                                        Console.WriteLine(String.Format("[{0}] The war is recorded!", DateTime.Now));
+                                    }
+                                    else
+                                    {
+                                        Console.WriteLine(String.Format("[{0}] Recording the war...", DateTime.Now));
+                                        message = await Tasks.SendWarMessage(wchannel);
+                                        dashboard = await Tasks.SendDashboard(dchannel);
+                                        await SQL.DeclareWar(Opponent, alliance.WarPoints, oppoalliance.WarPoints, message, dashboard);
+                                        Console.WriteLine(String.Format("[{0}] The war is recorded!", DateTime.Now));
+                                    }
+                                }
+                                else
+                                {
+                                    NextCheck = DateTime.Now + CheckTimer;
+                                    Console.WriteLine(String.Format("[{0}] We are not at war, next check at {1}!", DateTime.Now, NextCheck));
+                                }
                             }
+                        }
+                        catch (Exception e)
+                        {
+                            NextCheck = DateTime.Now + CheckTimer;
+                            Console.WriteLine(String.Format("[{0}] The war check failed: {1}", DateTime.Now, e.Message));
                         }
                     }
                 }
@@ -403,7 +425,14 @@ namespace Program
                 {
                     if (DateTime.Now >= NextDown)
                     {
-                        await SQL.CheckDown(rchannel);
+                        try
+                        {
+                            await SQL.CheckDown(rchannel);
+                        }
+                        catch (Exception e)
+                        {
+                            Console.WriteLine(String.Format("[{0}] The respawn check failed: {1}", DateTime.Now, e.Message));
+                        }
                         NextDown = DateTime.Now + CheckDown;
                     }
                 }
@@ -417,22 +446,29 @@ namespace Program
                 {
                     if (DateTime.Now >= NextAll)
                     {
-                        foreach (Objects.TargetList list in await SQL.GetTargetLists())
+                        try
                         {
-                        target = null;
-                        messageId = await SQL.GetTargetListMessageId(list.Id);
-                        if(messageId != 0)
-                        {
-                            target = (IUserMessage)await tchannel.GetMessageAsync(messageId);
+                            foreach (Objects.TargetList list in await SQL.GetTargetLists())
+                            {
+                                target = null;
+                                messageId = await SQL.GetTargetListMessageId(list.Id);
+                                if(messageId != 0)
+                                {
+                                    target = (IUserMessage)await tchannel.GetMessageAsync(messageId);
+                                }
+                                if (target == null)
+                                {
+                                    await Tasks.SendTargetListMessage(tchannel, list.Name);
+                                }
+                                else
+                                {
+                                    await Tasks.EditTargetListMessage(target, list.Name);
+                                }
+                            }
                         }
-                        if (target == null)
+                        catch (Exception e)
                         {
-                            await Tasks.SendTargetListMessage(tchannel, list.Name);
-                        }
-                        else
-                        {
-                            await Tasks.EditTargetListMessage(target, list.Name);
-                        }
+                            Console.WriteLine(String.Format("[{0}] The target lists check failed: {1}", DateTime.Now, e.Message));
                         }
                         NextAll = DateTime.Now + CheckAll;
                     }
