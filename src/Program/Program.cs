@@ -62,7 +62,7 @@ namespace Program
                         AlwaysDownloadUsers = true,
                         RestClientProvider = url => Discord.Net.Rest.DefaultRestClientProvider.Create()(config["settings:discordapi"])
                     }))
-                .AddSingleton(connfig => new InteractionService(connfig.GetRequiredService<DiscordSocketClient>()))
+                .AddSingleton(provider => new InteractionService(provider.GetRequiredService<DiscordSocketClient>()))
             .AddSingleton<InteractionHandler>()
                 .AddSingleton(provider => new CommandService()))
                 .Build();
@@ -95,7 +95,7 @@ namespace Program
             await Task.Delay(-1);
         }
 
-        public async Task OnReactionAdded(Cacheable<IUserMessage, ulong> user, Cacheable<IMessageChannel, ulong> message, SocketReaction reaction)
+        public async Task OnReactionAdded(Cacheable<IUserMessage, ulong> cachedMessage, Cacheable<IMessageChannel, ulong> cachedChannel, SocketReaction reaction)
         {
             SocketGuild guild = bot.GetGuild(Convert.ToUInt64(config["settings:guildid"]));
             SocketTextChannel channel = guild.GetTextChannel(Convert.ToUInt64(config["settings:respawnchannelid"]));
@@ -341,8 +341,7 @@ namespace Program
 
                                     Alliance oppoalliance = await Api.GetAlliance(Opponent);
 
-                                    int pointgain = oppoalliance.WarPoints;
-                                    int pointdiff = pointgain - WarPoints;
+                                    int pointdiff = oppoalliance.WarPoints - WarPoints;
 
                                     if (pointdiff >= Convert.ToInt32(config["settings:alertpoints"]))
                                     {
