@@ -57,8 +57,8 @@ public class Tasks : InteractionModuleBase<SocketInteractionContext> {
 
     	MagickNET.Initialize();
 
-    	Emblem eneemblem = ((JToken)enemies.Emblem).ToObject<Emblem>();
-        Emblem allyemblem = ((JToken)alliance.Emblem).ToObject<Emblem>();
+    	Emblem eneemblem = enemies.Emblem.ToObject<Emblem>();
+        Emblem allyemblem = alliance.Emblem.ToObject<Emblem>();
 
     	MagickReadSettings settingsvictory = new MagickReadSettings()
 		{
@@ -147,7 +147,7 @@ public class Tasks : InteractionModuleBase<SocketInteractionContext> {
 
 		foreach(JObject membre in enemies.Members){
 
-			AllianceUser user = ((JToken)membre).ToObject<AllianceUser>();
+			AllianceUser user = membre.ToObject<AllianceUser>();
 			int WarPoints = await SQL.GetPlayerPoints(war.Id, user.Id);
 			if (start) {
 				user.TotalWarPoints = 0;
@@ -165,7 +165,7 @@ public class Tasks : InteractionModuleBase<SocketInteractionContext> {
 
 		foreach(JObject membre in alliance.Members){
 
-			AllianceUser user = ((JToken)membre).ToObject<AllianceUser>();
+			AllianceUser user = membre.ToObject<AllianceUser>();
 			int WarPoints = await SQL.GetPlayerPoints(war.Id, user.Id);
 			if (start) {
 				user.TotalWarPoints = 0;
@@ -216,8 +216,8 @@ public class Tasks : InteractionModuleBase<SocketInteractionContext> {
 		int tmtotalhours = (int)tm.TotalHours;
 		string timeForDisplay = tmtotalhours + tm.ToString(@"\:mm\:ss");
 
-		if(warStartedSince.TotalHours > 72){
-			warStartedSince = new TimeSpan(72, 0, 0);
+		if(warStartedSince > maxwartime){
+			warStartedSince = maxwartime;
 		}
 
 		float knockoutbar = await CalculateKnockoutBar(alliance.WarPoints - war.AlliesStartPoints, enemies.WarPoints - war.EnemiesStartPoints, (int) warStartedSince.TotalHours);
@@ -357,8 +357,7 @@ public class Tasks : InteractionModuleBase<SocketInteractionContext> {
 																																																									ene4.Resize(50, 50);
 																																																									wp.Resize(22, 22);
 																																																									lvl.Resize(24, 24);
-																																																									int pixels = 0;
-																																																									pixels = Convert.ToInt32((knockoutbar / 100d) * 225d);
+																																																									int pixels = Convert.ToInt32((knockoutbar / 100d) * 225d);
 																																																									MagickGeometry size = new MagickGeometry((uint)Math.Max(1, 226 + pixels), 19);
 																																																									size.IgnoreAspectRatio = true;
 																																																									allybar.Resize(size);
@@ -502,8 +501,8 @@ public class Tasks : InteractionModuleBase<SocketInteractionContext> {
     	Alliance alliance = await Api.GetAlliance(config["settings:allianceid"]);
     	Alliance enemies = await Api.GetAlliance(war.Enemies);
 
-    	Emblem eneemblem = ((JToken)enemies.Emblem).ToObject<Emblem>();
-        Emblem allyemblem = ((JToken)alliance.Emblem).ToObject<Emblem>();
+    	Emblem eneemblem = enemies.Emblem.ToObject<Emblem>();
+        Emblem allyemblem = alliance.Emblem.ToObject<Emblem>();
 
     	MagickNET.Initialize();
 
@@ -561,7 +560,7 @@ public class Tasks : InteractionModuleBase<SocketInteractionContext> {
    		Objects.War war = new Objects.War(0, alliance.OpponentAllianceId, "true", alliance.WarPoints, enemies.WarPoints, 0, 0, DateTime.Now, DateTime.Now);
    		await GenerateWarImage(war, "starting");
 
-   		var message = await channel.SendFileAsync(filePath: $"output.png", text: "<@&"+config["settings:roleid"]+">");
+   		var message = await channel.SendFileAsync(filePath: "output.png", text: "<@&"+config["settings:roleid"]+">");
 
    		return message;
    	}
@@ -575,7 +574,7 @@ public class Tasks : InteractionModuleBase<SocketInteractionContext> {
 
    		await GenerateWarImage(war, "in progress");
 
-   		var fileAttachment = new FileAttachment($"output.png");
+   		var fileAttachment = new FileAttachment("output.png");
         Optional<IEnumerable<FileAttachment>> fileAttachments = new [] { fileAttachment };
 
 		await message.ModifyAsync(msg => 
@@ -606,9 +605,8 @@ public class Tasks : InteractionModuleBase<SocketInteractionContext> {
 
    		await GenerateWarImage(war, status);
         await GenerateDoggyDogImage(war);
-        TimeSpan WarDuration = war.WarEndsAt-war.WarStartAt;
 
-   		var fileAttachment = new FileAttachment($"output.png");
+   		var fileAttachment = new FileAttachment("output.png");
         Optional<IEnumerable<FileAttachment>> fileAttachments = new [] { fileAttachment };
 
 		await message.ModifyAsync(msg => 
@@ -617,7 +615,7 @@ public class Tasks : InteractionModuleBase<SocketInteractionContext> {
             msg.Content = "";
         });
 
-   		await message.Channel.SendFileAsync(filePath: $"doggyoutput.png");
+   		await message.Channel.SendFileAsync(filePath: "doggyoutput.png");
 		fileAttachment.Dispose();
    	}
 
@@ -726,7 +724,7 @@ public class Tasks : InteractionModuleBase<SocketInteractionContext> {
 
         eb.WithColor(Color.DarkMagenta);
         eb.WithTitle($"{enemies.Name} - Dashboard [1/{nb}]");
-        Emblem emblem = ((JToken)enemies.Emblem).ToObject<Emblem>();
+        Emblem emblem = enemies.Emblem.ToObject<Emblem>();
         eb.WithThumbnailUrl($"https://cdn.galaxylifegame.net/content/img/alliance_flag/AllianceLogos/flag_{emblem.Shape}_{emblem.Pattern}_{emblem.Icon}.png");
         eb.WithFooter(config["settings:botname"]+" by jordan.dev");
         eb.WithCurrentTimestamp();
@@ -735,7 +733,7 @@ public class Tasks : InteractionModuleBase<SocketInteractionContext> {
 
         eb2.WithColor(Color.DarkMagenta);
         eb2.WithTitle($"{enemies.Name} - Dashboard [2/{nb}]");
-        emblem = ((JToken)enemies.Emblem).ToObject<Emblem>();
+        emblem = enemies.Emblem.ToObject<Emblem>();
         eb2.WithThumbnailUrl($"https://cdn.galaxylifegame.net/content/img/alliance_flag/AllianceLogos/flag_{emblem.Shape}_{emblem.Pattern}_{emblem.Icon}.png");
         eb2.WithFooter(config["settings:botname"]+" by jordan.dev");
         eb2.WithCurrentTimestamp();
@@ -746,7 +744,7 @@ public class Tasks : InteractionModuleBase<SocketInteractionContext> {
 
         foreach(JObject membre in enemies.Members){
 
-            AllianceUser user = ((JToken)membre).ToObject<AllianceUser>();
+            AllianceUser user = membre.ToObject<AllianceUser>();
 
             members.Add(user);
         }
@@ -770,7 +768,7 @@ public class Tasks : InteractionModuleBase<SocketInteractionContext> {
             string cooldown = "";
             User user = await Api.GetUserWithId(coord.UserId);
             for(int i=0;i<user.Planets.Length;i++){
-                Planet planet = ((JToken)user.Planets[i]).ToObject<Planet>();
+                Planet planet = user.Planets[i].ToObject<Planet>();
 
                 if(await SQL.IsDown((int)user.Id, i)){
                     emoji = "❌";
@@ -889,7 +887,7 @@ public class Tasks : InteractionModuleBase<SocketInteractionContext> {
 
         eb.WithColor(Color.DarkMagenta);
         eb.WithTitle($"{enemies.Name} - Dashboard [1/{nb}]");
-        Emblem emblem = ((JToken)enemies.Emblem).ToObject<Emblem>();
+        Emblem emblem = enemies.Emblem.ToObject<Emblem>();
         eb.WithThumbnailUrl($"https://cdn.galaxylifegame.net/content/img/alliance_flag/AllianceLogos/flag_{emblem.Shape}_{emblem.Pattern}_{emblem.Icon}.png");
         eb.WithFooter(config["settings:botname"]+" by jordan.dev");
         eb.WithCurrentTimestamp();
@@ -898,7 +896,7 @@ public class Tasks : InteractionModuleBase<SocketInteractionContext> {
 
         eb2.WithColor(Color.DarkMagenta);
         eb2.WithTitle($"{enemies.Name} - Dashboard [2/{nb}]");
-        emblem = ((JToken)enemies.Emblem).ToObject<Emblem>();
+        emblem = enemies.Emblem.ToObject<Emblem>();
         eb2.WithThumbnailUrl($"https://cdn.galaxylifegame.net/content/img/alliance_flag/AllianceLogos/flag_{emblem.Shape}_{emblem.Pattern}_{emblem.Icon}.png");
         eb2.WithFooter(config["settings:botname"]+" by jordan.dev");
         eb2.WithCurrentTimestamp();
@@ -909,7 +907,7 @@ public class Tasks : InteractionModuleBase<SocketInteractionContext> {
 
         foreach(JObject membre in enemies.Members){
 
-            AllianceUser user = ((JToken)membre).ToObject<AllianceUser>();
+            AllianceUser user = membre.ToObject<AllianceUser>();
 
             members.Add(user);
         }
@@ -933,7 +931,7 @@ public class Tasks : InteractionModuleBase<SocketInteractionContext> {
             string cooldown = "";
             User user = await Api.GetUserWithId(coord.UserId);
             for(int i=0;i<user.Planets.Length;i++){
-                Planet planet = ((JToken)user.Planets[i]).ToObject<Planet>();
+                Planet planet = user.Planets[i].ToObject<Planet>();
 
                 if(await SQL.IsDown((int)user.Id, i)){
                     emoji = "❌";
@@ -1058,12 +1056,12 @@ public class Tasks : InteractionModuleBase<SocketInteractionContext> {
         List<AllianceUser> MembersEnemy = new List<AllianceUser>();
 
         foreach(JObject membre in alliance.Members){
-            AllianceUser user = ((JToken)membre).ToObject<AllianceUser>();
+            AllianceUser user = membre.ToObject<AllianceUser>();
             MembersUs.Add(user);
         }
 
         foreach(JObject membre in enemies.Members){
-            AllianceUser user = ((JToken)membre).ToObject<AllianceUser>();
+            AllianceUser user = membre.ToObject<AllianceUser>();
             MembersEnemy.Add(user);
         }
 
@@ -1072,13 +1070,13 @@ public class Tasks : InteractionModuleBase<SocketInteractionContext> {
 
         foreach(AllianceUser member in MembersUs){
              User user = await Api.GetUserWithId(member.Id);
-             Planet main = ((JToken)user.Planets[0]).ToObject<Planet>();
+             Planet main = user.Planets[0].ToObject<Planet>();
              CaseUs += points[main.HQLevel - 1];
         }
 
         foreach(AllianceUser member in MembersEnemy){
              User user = await Api.GetUserWithId(member.Id);
-             Planet main = ((JToken)user.Planets[0]).ToObject<Planet>();
+             Planet main = user.Planets[0].ToObject<Planet>();
              CaseEnemy += points[main.HQLevel - 1];
         }
 
