@@ -327,8 +327,6 @@ namespace SQLite
 
             if (isdown)
             {
-                TimeSpan time = TimeSpan.FromHours(3);
-                DateTime date = DateTime.Now + time;
                 request = $"SELECT UpDateTime FROM Cooldown WHERE UserId = {userId} AND Planet = {planet};";
                 command.CommandText = request;
 
@@ -501,7 +499,7 @@ namespace SQLite
                     command2.CommandText = request2;
                     command2.ExecuteNonQuery();
 
-                    Discord.IEmote emote = new Discord.Emoji("\U0001f512");
+                    Discord.IEmote emote = new Discord.Emoji("🔒");
                     await message.AddReactionAsync(emote);
 
                     request2 = $"DELETE FROM Cooldown WHERE UserId = {down.UserId} AND Planet = {down.Planet};";
@@ -629,7 +627,7 @@ namespace SQLite
                 {
                     if (reader.Read())
                     {
-                        UserId = Convert.ToUInt64(reader.GetInt64(0));;
+                        UserId = Convert.ToUInt64(reader.GetInt64(0));
                     }
                 }
 

@@ -13,7 +13,7 @@ namespace SQLite
         public static API.Api Api = new API.Api();
 
         //Config
-        public static Microsoft.Extensions.Configuration.IConfigurationRoot config = new Microsoft.Extensions.Configuration.ConfigurationBuilder()
+        public static IConfigurationRoot config = new ConfigurationBuilder()
         .SetBasePath(AppContext.BaseDirectory)
         .AddYamlFile("config.yml")
         .Build();

@@ -235,12 +235,6 @@ namespace SQLite
         //Create war
         public async Task DeclareWar(string Opponent, int AlliesPoints, int EnemiesPoints, Discord.IUserMessage message, Discord.IUserMessage dashboard)
         {
-            
-            Microsoft.Extensions.Configuration.IConfigurationRoot config = new Microsoft.Extensions.Configuration.ConfigurationBuilder()
-            .SetBasePath(AppContext.BaseDirectory)
-            .AddYamlFile("config.yml")
-            .Build();
-
             int regenTime = await Tasks.RegenTime();
 
             //Set war in journal.db
@@ -333,11 +327,6 @@ namespace SQLite
         //Closure of a war :
         public async Task EndWar(string Opponent, int AlliesPoints, int EnemiesPoints)
         {
-            Microsoft.Extensions.Configuration.IConfigurationRoot config = new Microsoft.Extensions.Configuration.ConfigurationBuilder()
-            .SetBasePath(AppContext.BaseDirectory)
-            .AddYamlFile("config.yml")
-            .Build();
-
             int WarId = 0;
 
             //Remove old war from journal.db
