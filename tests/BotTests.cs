@@ -14,7 +14,7 @@ using static Tests.BotFixture;
 
 namespace Tests
 {
-    //The bot's jobs in the order they happen: the databases' calls, then the bot started against the stand-ins through a war
+    //What the bot does, in the order it happens: the databases' calls, then the bot started against the stand-ins through a war
     [TestCaseOrderer("Tests.StepOrderer", "GL-Alliance-Bot.Tests")]
     public class BotTests : IClassFixture<BotFixture>
     {
