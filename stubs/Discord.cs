@@ -94,6 +94,12 @@ namespace Stubs
                     {
                         return Error(404, 10003, "Unknown Channel");
                     }
+                    //A member who closed the direct messages of the server's members
+                    string recipient = dms.FirstOrDefault(dm => dm.Value == channel).Key;
+                    if (Discord["Members"].AsArray().Any(m => (string)m["Id"] == recipient && (bool?)m["ClosedDms"] == true))
+                    {
+                        return Error(403, 50007, "Cannot send messages to this user");
+                    }
                 }
                 if (string.IsNullOrEmpty((string)payload["content"]) && (payload["embeds"]?.AsArray().Count ?? 0) == 0 && (files?.Count ?? 0) == 0)
                 {

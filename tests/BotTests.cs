@@ -203,6 +203,8 @@ namespace Tests
             fixture.EditData(data => Alliance(data, "Raiders")["WarPoints"] = (int)Alliance(data, "Raiders")["WarPoints"] + 999);
             await WaitFor(() => Task.FromResult(fixture.Output().Split("We are still at war").Length >= checks + 2), "two more checks");
             Assert.Single(await fixture.Messages(AlertChannel));
+            //The whole interval, 5 s, not its minutes component
+            Assert.Contains($"next check in {TimeSpan.FromSeconds(5).TotalMinutes} minute(s)!", fixture.Output());
         }
 
         [Fact, Step(15)]
@@ -264,6 +266,8 @@ namespace Tests
             JsonArray dms = JsonNode.Parse(await fixture.Http.GetStringAsync($"control/dm/{Alice}/messages")).AsArray();
             Assert.Equal("Your target is back", (string)dms.Single()["content"]);
             Assert.Equal("User is bot", await Tasks.Dm(guild.GetUser(BotUser), "Hello"));
+            //Bob closed his direct messages
+            Assert.Equal("Impossible", await Tasks.Dm(guild.GetUser(Bob), "Your target is back"));
         }
 
         [Fact, Step(18)]

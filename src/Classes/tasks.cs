@@ -25,9 +25,9 @@ public class Tasks : InteractionModuleBase<SocketInteractionContext> {
             if (!user.IsBot)
             {
                 var dmChannel = await user.CreateDMChannelAsync();
-                if(!dmChannel.SendMessageAsync().IsCompletedSuccessfully){
+                try{
                 	await dmChannel.SendMessageAsync(message);
-                } else {
+                } catch(Discord.Net.HttpException) {
                 	return "Impossible";
                 }
                

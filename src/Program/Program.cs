@@ -142,8 +142,8 @@ namespace Program
                                     }
                                 }
                             }
-                            tmessage.RemoveReactionAsync(new Emoji("🔒"), bot.CurrentUser);
-                            tmessage.RemoveReactionAsync(new Emoji("🔒"), guilduser);
+                            await tmessage.RemoveReactionAsync(new Emoji("🔒"), bot.CurrentUser);
+                            await tmessage.RemoveReactionAsync(new Emoji("🔒"), guilduser);
                             IEmote release = new Emoji("🔓");
                             await tmessage.AddReactionAsync(release);
                             IEmote down = new Emoji("💥");
@@ -184,9 +184,9 @@ namespace Program
                                         await tmessage.ModifyAsync(msg => msg.Content = $"🟢 **{enemie.Name}**'s Colony n°{reservation.Planet} (SB{planet.HQLevel}) is no longer destroyed!");
                                     }
                                 }
-                                tmessage.RemoveReactionAsync(new Emoji("🔓"), bot.CurrentUser);
-                                tmessage.RemoveReactionAsync(new Emoji("💥"), bot.CurrentUser);
-                                tmessage.RemoveReactionAsync(new Emoji("🔓"), guilduser);
+                                await tmessage.RemoveReactionAsync(new Emoji("🔓"), bot.CurrentUser);
+                                await tmessage.RemoveReactionAsync(new Emoji("💥"), bot.CurrentUser);
+                                await tmessage.RemoveReactionAsync(new Emoji("🔓"), guilduser);
                                 IEmote emote = new Emoji("🔒");
                                 await tmessage.AddReactionAsync(emote);
                             }
@@ -350,7 +350,7 @@ namespace Program
 
                                     WarPoints = oppoalliance.WarPoints;
 
-                                    Console.WriteLine(String.Format("[{0}] We are still at war with {1}, next check in {2} minute(s)!", DateTime.Now, Opponent, CheckTimer.Minutes));
+                                    Console.WriteLine(String.Format("[{0}] We are still at war with {1}, next check in {2} minute(s)!", DateTime.Now, Opponent, CheckTimer.TotalMinutes));
                                     await Tasks.EditWarMessage(message);
                                     await Tasks.EditDashboard(dashboard);
                                 }
